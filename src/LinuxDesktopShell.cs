@@ -284,8 +284,8 @@ namespace Garvora.Platform.Linux.Desktop
             // not reach it, so it is shown minimized.
             if (Window is { IsVisible: false } w && Launch.FromAutostart)
             {
-                w.WindowState = WindowState.Minimized;
                 w.Show();
+                w.WindowState = WindowState.Minimized;
             }
         }
 
