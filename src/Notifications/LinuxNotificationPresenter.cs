@@ -12,7 +12,8 @@ namespace Garvora.Platform.Linux.Notifications
     [DBusInterface("org.freedesktop.Notifications")]
     public interface INotificationBus : IDBusObject
     {
-        Task<uint> NotifyAsync(string appName, uint replacesId, string appIcon, string summary, string body, string[] actions, IDictionary<string, object> hints, int expireTimeout);
+        Task<uint> NotifyAsync(string appName, uint replacesId, string appIcon, string summary, string body,
+            string[] actions, IDictionary<string, object> hints, int expireTimeout);
 
         Task<IDisposable> WatchActionInvokedAsync(Action<(uint id, string actionKey)> handler, Action<Exception>? onError = null);
     }
@@ -53,7 +54,8 @@ namespace Garvora.Platform.Linux.Notifications
             Dictionary<string, object> hints = notification.Silent ? new() { ["suppress-sound"] = true } : [];
             string collapseKey = notification.CollapseKey ?? "";
             int expireTimeout = notification.ExpiresIn is TimeSpan expires ? (int)expires.TotalMilliseconds : -1;
-            uint id = await _bus.NotifyAsync(_appName, _idByCollapseKey.GetValueOrDefault(collapseKey), _appIcon, notification.Title ?? "", notification.Body ?? "", ["default", ""], hints, expireTimeout);
+            uint id = await _bus.NotifyAsync(_appName, _idByCollapseKey.GetValueOrDefault(collapseKey), _appIcon,
+                notification.Title ?? "", notification.Body ?? "", ["default", ""], hints, expireTimeout);
             if (notification.CollapseKey != null)
             {
                 _idByCollapseKey[collapseKey] = id;

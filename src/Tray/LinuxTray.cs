@@ -30,7 +30,8 @@ namespace Garvora.Platform.Linux.Tray
     {
         // Without a tray host the window must not vanish without a trace.
         public static CloseAction Decide(bool quitting, bool keepAlive, TrayHostState host) =>
-            quitting || !keepAlive ? CloseAction.Close : host == TrayHostState.Available ? CloseAction.Hide : CloseAction.Minimize;
+            quitting || !keepAlive ? CloseAction.Close
+            : host == TrayHostState.Available ? CloseAction.Hide : CloseAction.Minimize;
     }
 
     /// <summary>The app's tray icon with its menu, and the watch on the session's tray host.</summary>
