@@ -228,7 +228,7 @@ namespace Garvora.Platform.Linux.Desktop
             Dispatcher.UIThread.Post(() => Handle(Launch, forwarded: false));
         }
 
-        /// <summary>An autostart with a tray does not show the window (D-07).</summary>
+        /// <summary>An autostart with a tray does not show the window.</summary>
         public bool ShowWindowAtStart => !Launch.FromAutostart || !Identity.KeepAlive;
 
         /// <summary>
@@ -279,7 +279,7 @@ namespace Garvora.Platform.Linux.Desktop
                 return;
             }
 
-            _log.Info("tray", $"хоста трея нет ({host}) — окно при закрытии сворачивается в панель задач (D-07)");
+            _log.Info("tray", $"хоста трея нет ({host}) — окно при закрытии сворачивается в панель задач");
             // An autostart launch leaves the window hidden, but with no tray icon the user could
             // not reach it, so it is shown minimized.
             if (Window is { IsVisible: false } w && Launch.FromAutostart)

@@ -5,7 +5,7 @@ using Garvora.Platform.Linux.Tray;
 namespace Garvora.Platform.Linux.Desktop.Tray
 {
     /// <summary>
-    /// Close-to-tray (D-07) for the single window: <c>Quit()</c> and application or OS shutdown
+    /// Close-to-tray for the single window: <c>Quit()</c> and application or OS shutdown
     /// bypass it; Closing goes through <see cref="TrayHost.Decide"/> and either cancels and hides
     /// or minimizes the window, or lets the close through.
     /// </summary>

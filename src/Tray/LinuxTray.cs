@@ -25,7 +25,7 @@ namespace Garvora.Platform.Linux.Tray
         Minimize,
     }
 
-    /// <summary>The close-to-tray rule (D-07).</summary>
+    /// <summary>The close-to-tray rule.</summary>
     public static class TrayHost
     {
         // Without a tray host the window must not vanish without a trace.
