@@ -33,7 +33,7 @@ namespace Garvora.Platform.Linux.Desktop
     /// <summary>
     /// Leaving ConcealedTitle null turns off the one-time hint shown on first hide.
     /// </summary>
-    public sealed record LinuxShellTexts()
+    public sealed record LinuxShellTexts
     {
         public string Open { get; init; } = "Open";
 
